@@ -33,7 +33,8 @@ namespace DiscordRPCANELib
             this.onJoin = onJoin;
             this.onInitDiscord = onInitDiscord;
 
-            client = new DiscordRpcClient("YOUR_DISCORD_APP_ID", true, -1);
+            client = new DiscordRpcClient("YOUR_DISCORD_APP_ID", -1, null, false);
+            client.RegisterUriScheme();
             client.Logger = new ConsoleLogger { Level = LogLevel.Info, Coloured = true };
 
             client.Subscribe(EventType.JoinRequest);

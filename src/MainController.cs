@@ -316,7 +316,7 @@ namespace DiscordRPCANELib
 
         public override void OnFinalize()
         {
-            
+            DiscordManager.Stop();
         }
 
         public override string TAG => "MainController";
