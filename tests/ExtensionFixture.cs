@@ -46,6 +46,7 @@ namespace DiscordRPCANELib.Tests
         {
             if (Server.ClientId == null)
             {
+                Events.Clear();
                 Assert.Null(Call("init"));
                 Assert.True(Until(() => Events.Any(e => e.Name == "DiscordInitEvent")), "no DiscordInitEvent");
             }

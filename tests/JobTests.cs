@@ -25,7 +25,6 @@ namespace DiscordRPCANELib.Tests
         {
             ane.Controller.OnFinalize();
             Assert.True(ExtensionFixture.Until(() => ane.Server.ClientId == null));
-            ane.Events.Clear();
 
             ane.Start();
 
