@@ -2,6 +2,7 @@ using DiscordRPC;
 using DiscordRPC.Events;
 using Newtonsoft.Json;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Timers;
@@ -21,8 +22,9 @@ namespace DiscordRPCANELib
         private OnJoinRequestedEvent onJoinRequested;
         private OnJoinEvent onJoin;
         private event EventHandler onInitDiscord;
+        private System.Timers.Timer invokeTimer;
 
-        public Dictionary<string, JoinRequestMessage> joinRequests = new Dictionary<string, JoinRequestMessage>();
+        public ConcurrentDictionary<string, JoinRequestMessage> joinRequests = new ConcurrentDictionary<string, JoinRequestMessage>();
         public DiscordRpcClient client;
         public string partyID = Secrets.CreateFriendlySecret(new Random());
         public RichPresence presence = new RichPresence();
@@ -70,7 +72,7 @@ namespace DiscordRPCANELib
 
         private void initInvokeTimer()
         {
-            var invokeTimer = new System.Timers.Timer()
+            invokeTimer = new System.Timers.Timer()
             {
                 Interval = 1000
             };
@@ -99,7 +101,7 @@ namespace DiscordRPCANELib
             string id = Hash.MD5(JsonConvert.SerializeObject(args));
             if (!joinRequests.ContainsKey(id))
             {
-                joinRequests.Add(id, args);
+                joinRequests.TryAdd(id, args);
             }
             onJoinRequested(null, args);
         }
@@ -115,7 +117,7 @@ namespace DiscordRPCANELib
 
             if(client.CurrentPresence == null)
             {
-                presence = new RichPresence();
+                presence = new RichPresence { Timestamps = presence.Timestamps, Party = presence.Party, Secrets = presence.Secrets };
             }
 
             presence.Details = DiscordMemory.details;
@@ -131,6 +133,7 @@ namespace DiscordRPCANELib
         /// </summary>
         public void Dispose()
         {
+            invokeTimer.Dispose();
             client.ClearPresence();
             client.Dispose();
         }

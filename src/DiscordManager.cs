@@ -45,7 +45,7 @@ namespace DiscordRPCANELib
 
         public static void removeJoinRequestByID(string id)
         {
-            discord.joinRequests.Remove(id);
+            discord.joinRequests.TryRemove(id, out _);
         }
 
         public static void update()

@@ -13,7 +13,7 @@ namespace DiscordRPCANELib.Crypto
         /// </summary>
         public static string MD5(string data)
         {
-            MD5CryptoServiceProvider x = new MD5CryptoServiceProvider();
+            using MD5CryptoServiceProvider x = new MD5CryptoServiceProvider();
             byte[] bs = System.Text.Encoding.UTF8.GetBytes(data);
             bs = x.ComputeHash(bs);
             System.Text.StringBuilder s = new System.Text.StringBuilder();
